@@ -54,7 +54,7 @@ namespace VeldaTec.Services
                 .ToList();
         }
 
-        public async Task<bool> DownloadAndExtractAsync(string installerUrl, string destinationFolder, IProgress<(double Percentage, long BytesRead, long TotalBytes)> progress, CancellationToken cancellationToken)
+        public async Task<bool> DownloadAndExtractAsync(string installerUrl, string destinationFolder, IProgress<(double Percentage, long BytesRead, long TotalBytes)> progress, CancellationToken cancellationToken = default)
         {
             string tempZipPath = Path.Combine(Path.GetTempPath(), $"almasim_{Guid.NewGuid():N}.zip");
 

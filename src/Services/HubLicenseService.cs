@@ -129,12 +129,12 @@ namespace VeldaTec.Services
             catch { return false; }
         }
 
-        public async Task<LicenseInfoResult> ValidateAndLoadLicenseAsync(string clientVersion, string latestGameVersion, CancellationToken cancellationToken)
+        public async Task<LicenseInfoResult> ValidateAndLoadLicenseAsync(string clientVersion, string latestGameVersion, CancellationToken cancellationToken = default)
         {
             string rawKey = ReadActiveLicenseKey();
             if (string.IsNullOrWhiteSpace(rawKey))
             {
-                return new LicenseInfoResult { IsValid = false, Status = CoreStatus.LicenseError };
+                return new LicenseInfoResult { IsValid = false, Status = CoreStatus.LicensFileNotFound };
             }
 
             if (ALMALicenseManager.CheckIfOfflineLicense(rawKey))
@@ -150,24 +150,24 @@ namespace VeldaTec.Services
             string name; DateTime expiry; AlmaLicenseModules modules; string mac;
             if (!ALMALicenseManager.TryUnpackOfflineLicense(rawKey, out name, out expiry, out modules, out mac))
             {
-                return new LicenseInfoResult { IsValid = false, IsOffline = true, Status = CoreStatus.VersionMismatch };
+                return new LicenseInfoResult { IsValid = false, IsOffline = true, Status = CoreStatus.LicenseInvalid };
             }
 
             if (!IsMachineMacMatch(mac))
             {
-                return new LicenseInfoResult { IsValid = false, IsOffline = true, AccountName = name, Status = CoreStatus.VersionMismatch };
+                return new LicenseInfoResult { IsValid = false, IsOffline = true, AccountName = name, Status = CoreStatus.LicenseInvalid };
             }
 
             if (DateTime.UtcNow > expiry)
             {
-                return new LicenseInfoResult { IsValid = false, IsOffline = true, AccountName = name, ExpirationDate = expiry, Status = CoreStatus.ExpiredLicense };
+                return new LicenseInfoResult { IsValid = false, IsOffline = true, AccountName = name, ExpirationDate = expiry, Status = CoreStatus.LicenseExpired };
             }
 
             return new LicenseInfoResult
             {
                 IsValid = true,
                 IsOffline = true,
-                Status = CoreStatus.AllGood,
+                Status = CoreStatus.Success,
                 AccountName = string.IsNullOrWhiteSpace(name) ? "Offline Client" : name,
                 Notes = "Offline Air-Gapped License",
                 Seats = "1",
@@ -223,17 +223,17 @@ namespace VeldaTec.Services
                 result.Modules = modules;
 
                 result.IsValid = result.AvailableSeats > 0 || bypassSeats;
-                result.Status = result.IsValid ? CoreStatus.AllGood : CoreStatus.ExpiredLicense;
+                result.Status = result.IsValid ? CoreStatus.Success : CoreStatus.LicenseExpired;
             }
             catch (Exception)
             {
                 result.IsValid = false;
-                result.Status = CoreStatus.InvalidJsonResponse;
+                result.Status = CoreStatus.ServerHandshakeFailed;
             }
             return result;
         }
 
-        public async Task<(Dictionary<string, string>, Dictionary<string, string>)> FetchCloudVersionsAsync(string clientVersion, string latestGameVersion, CancellationToken cancellationToken)
+        public async Task<(Dictionary<string, string>, Dictionary<string, string>)> FetchCloudVersionsAsync(string clientVersion, string latestGameVersion, CancellationToken cancellationToken = default)
         {
             string dummyKey = ReadActiveLicenseKey();
             if (string.IsNullOrWhiteSpace(dummyKey) || ALMALicenseManager.CheckIfOfflineLicense(dummyKey))

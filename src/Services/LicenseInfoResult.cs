@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
-using SOLROZOCore.Core;
-using SOLROZOCore.Core.Engine;
+using ALMACore.Core;
 
 namespace VeldaTec.Services
 {
@@ -15,7 +14,7 @@ namespace VeldaTec.Services
         public int AvailableSeats { get; set; } = 1;
         public int TotalSeats { get; set; } = 1;
         public DateTime ExpirationDate { get; set; } = DateTime.MinValue;
-        public SolrozoLicenseModules Modules { get; set; }
+        public AlmaLicenseModules Modules { get; set; }
         public CoreStatus Status { get; set; }
         public Dictionary<string, string> AvailableGames { get; set; } = new Dictionary<string, string>();
         public Dictionary<string, string> AvailableClients { get; set; } = new Dictionary<string, string>();

@@ -193,12 +193,12 @@ namespace VeldaTec.ViewModels
             set { _clientUpdateUrl = value; OnPropertyChanged(); }
         }
 
-        public void UpdateLicenseDetails(string name, string notes, string seats, DateTime expiry, bool isOffline, SOLROZOCore.Core.SolrozoLicenseModules modules)
+        public void UpdateLicenseDetails(string name, string notes, string seats, DateTime expiry, bool isOffline, ALMACore.Core.AlmaLicenseModules modules)
         {
-            UpdateLicenseDetails(true, SOLROZOCore.Core.Engine.CoreStatus.VALID, name, notes, seats, expiry, isOffline, modules);
+            UpdateLicenseDetails(true, CoreStatus.Success, name, notes, seats, expiry, isOffline, modules);
         }
 
-        public void UpdateLicenseDetails(bool isValid, SOLROZOCore.Core.Engine.CoreStatus status, string name, string notes, string seats, DateTime expiry, bool isOffline, SOLROZOCore.Core.SolrozoLicenseModules modules)
+        public void UpdateLicenseDetails(bool isValid, CoreStatus status, string name, string notes, string seats, DateTime expiry, bool isOffline, ALMACore.Core.AlmaLicenseModules modules)
         {
             IsLicensed = isValid;
             IsOffline = isOffline;
@@ -212,9 +212,9 @@ namespace VeldaTec.ViewModels
                 Expiry = expiry > DateTime.MinValue ? expiry.ToShortDateString() : "Permanent";
                 LicenseBadgeText = isOffline ? "Offline Air-Gapped" : "Online Active";
 
-                HasDesModule = modules.HasFlag(SOLROZOCore.Core.SolrozoLicenseModules.DES);
-                HasMinePlanModule = modules.HasFlag(SOLROZOCore.Core.SolrozoLicenseModules.MinePlan);
-                HasPlaybackModule = modules.HasFlag(SOLROZOCore.Core.SolrozoLicenseModules.Playback);
+                HasDesModule = modules.HasFlag(ALMACore.Core.AlmaLicenseModules.DesignerAnalyzer);
+                HasMinePlanModule = modules.HasFlag(ALMACore.Core.AlmaLicenseModules.MinePlanExport);
+                HasPlaybackModule = modules.HasFlag(ALMACore.Core.AlmaLicenseModules.ShovelPlayback);
             }
             else
             {
@@ -222,13 +222,13 @@ namespace VeldaTec.ViewModels
                 Seats = "0 of 0";
                 Expiry = "―";
                 
-                if (status == SOLROZOCore.Core.Engine.CoreStatus.UNLICENSED || status == SOLROZOCore.Core.Engine.CoreStatus.ERROR)
+                if (status == CoreStatus.LicensFileNotFound || status == CoreStatus.InternalError)
                 {
                     IsTokenPanelVisible = true;
                     LicenseBadgeText = "No License";
                     Notes = "No active license found. Click 'Copy Machine Token' to request an offline license, or 'Import License...' to load one.";
                 }
-                else if (status == SOLROZOCore.Core.Engine.CoreStatus.EXPIRED)
+                else if (status == CoreStatus.LicenseExpired)
                 {
                     IsTokenPanelVisible = false;
                     LicenseBadgeText = "License Expired";

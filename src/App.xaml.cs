@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace VeldaTec
+{
+    public partial class App : Application
+    {
+    }
+}
