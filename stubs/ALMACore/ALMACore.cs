@@ -65,7 +65,6 @@ namespace ALMACore.Core.Engine
 
         public Task<Tuple<Dictionary<string, string>, Dictionary<string, string>, Dictionary<string, string>, Dictionary<string, string>>> GetVersionsAsync(HeartbeatData heartbeat, object options, CancellationToken cancellationToken)
         {
-            cancellationToken.ThrowIfCancellationRequested();
             throw new InvalidOperationException("The licence server refused the key.");
         }
     }
