@@ -131,7 +131,7 @@ namespace VeldaTec
                 string filename = kvp.Value;
 
                 // Normalize version number from key
-                string verNumber = displayName.Replace("v", "").Trim();
+                string verNumber = displayName.Replace("v", "", StringComparison.OrdinalIgnoreCase).Trim();
                 bool installed = installedVersions.Any(iv => string.Equals(iv.Version, verNumber, StringComparison.OrdinalIgnoreCase));
 
                 var item = new VersionItemViewModel
@@ -473,16 +473,16 @@ namespace VeldaTec
         {
             if (clients == null || clients.Count == 0) return;
             
-            int currentClientInt = VeldaTec.Services.GameInstallService.VersionToInt(ClientVersion);
+            long currentClientInt = VeldaTec.Services.GameInstallService.VersionToInt(ClientVersion);
             // Starting the maximum at the current version means only strictly newer client entries
             // count; equal or older ones never raise the update flag.
-            int maxClientInt = currentClientInt;
+            long maxClientInt = currentClientInt;
             string bestVersion = "";
 
             foreach (var kvp in clients)
             {
                 string verKey = kvp.Key;
-                int parsedInt = VeldaTec.Services.GameInstallService.VersionToInt(verKey);
+                long parsedInt = VeldaTec.Services.GameInstallService.VersionToInt(verKey);
                 if (parsedInt > maxClientInt)
                 {
                     maxClientInt = parsedInt;

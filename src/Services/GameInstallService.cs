@@ -14,7 +14,7 @@ namespace VeldaTec.Services
     {
         public string Version { get; set; } = string.Empty;
         public string FolderPath { get; set; } = string.Empty;
-        public int VersionValue { get; set; } = 0;
+        public long VersionValue { get; set; } = 0;
     }
 
     public sealed class GameInstallService
@@ -57,6 +57,7 @@ namespace VeldaTec.Services
         public async Task<bool> DownloadAndExtractAsync(string installerUrl, string destinationFolder, IProgress<(double Percentage, long BytesRead, long TotalBytes)> progress, CancellationToken cancellationToken = default)
         {
             string tempZipPath = Path.Combine(Path.GetTempPath(), $"almasim_{Guid.NewGuid():N}.zip");
+            bool createdFolder = !Directory.Exists(destinationFolder);
 
             try
             {
@@ -104,7 +105,7 @@ namespace VeldaTec.Services
             }
             catch (Exception)
             {
-                if (Directory.Exists(destinationFolder))
+                if (createdFolder && Directory.Exists(destinationFolder))
                 {
                     try { Directory.Delete(destinationFolder, true); } catch { }
                 }
@@ -155,12 +156,12 @@ namespace VeldaTec.Services
             }
         }
 
-        public static int VersionToInt(string version)
+        public static long VersionToInt(string version)
         {
             if (string.IsNullOrWhiteSpace(version))
                 return 0;
 
-            version = version.Replace("v", "").Trim();
+            version = version.Replace("v", "", StringComparison.OrdinalIgnoreCase).Trim();
             var parts = version.Split('.');
             int[] nums = new int[4];
             
@@ -169,7 +170,7 @@ namespace VeldaTec.Services
                 nums[i] = i < parts.Length && int.TryParse(parts[i], out var val) ? val : 0;
             }
             
-            return (nums[0] << 24) | (nums[1] << 16) | (nums[2] << 8) | nums[3];
+            return ((long)nums[0] << 48) | ((long)nums[1] << 32) | ((long)nums[2] << 16) | (long)nums[3];
         }
     }
 }

@@ -34,12 +34,15 @@ namespace VeldaTec.Tests
         {
             AddVersionFolder("v1.2.0.0", true);
             AddVersionFolder("v1.10.0.0", true);
+            AddVersionFolder("v1.2.0.300", true);
+            AddVersionFolder("v1.2.1.0", true);
             AddVersionFolder("v2.0.0.0", false);
             AddVersionFolder("vNext", true);
 
             var versions = _installService.ScanInstalledVersions(_licenseService.GameFolder, "AlmaSim.exe");
 
-            Assert.Equal(new[] { "1.10.0.0", "1.2.0.0" }, versions.Select(v => v.Version));
+            Assert.Equal(new[] { "1.10.0.0", "1.2.1.0", "1.2.0.300", "1.2.0.0" }, versions.Select(v => v.Version));
+            Assert.Equal(GameInstallService.VersionToInt("v1.2.0.0"), GameInstallService.VersionToInt("V1.2.0.0"));
         }
 
         [Fact]
@@ -59,7 +62,7 @@ namespace VeldaTec.Tests
             listener.Start();
             var serving = Task.Run(async () =>
             {
-                for (int i = 0; i < 2; i++)
+                for (int i = 0; i < 3; i++)
                 {
                     var context = await listener.GetContextAsync();
                     if (context.Request.Url.AbsolutePath == "/AlmaSim_v1.3.0.0.zip")
@@ -84,6 +87,11 @@ namespace VeldaTec.Tests
             string missing = Path.Combine(_licenseService.GameFolder, "v9.9.9.9");
             await Assert.ThrowsAsync<HttpRequestException>(() => _installService.DownloadAndExtractAsync($"http://127.0.0.1:{port}/none.zip", missing, progress));
             Assert.False(Directory.Exists(missing));
+
+            string existing = AddVersionFolder("v1.4.0.0", false);
+            File.WriteAllText(Path.Combine(existing, "notes.txt"), "keep");
+            await Assert.ThrowsAsync<HttpRequestException>(() => _installService.DownloadAndExtractAsync($"http://127.0.0.1:{port}/none.zip", existing, progress));
+            Assert.True(File.Exists(Path.Combine(existing, "notes.txt")));
             await serving;
         }
 
