@@ -440,8 +440,8 @@ namespace VeldaTec
 
         private void ProcessService_ProcessStarted(object? sender, DateTime startTime)
         {
-            // Process events can arrive on other threads, so view model updates are marshalled to
-            // the dispatcher; Invoke blocks the caller until the UI has applied them.
+            // View model updates go through the dispatcher; the service raises its events on the UI
+            // thread, where Invoke applies them at once.
             Dispatcher.Invoke(() =>
             {
                 ViewModel.IsProcessRunning = true;

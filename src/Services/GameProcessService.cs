@@ -10,6 +10,7 @@ namespace VeldaTec.Services
         private Process _currentProcessRunning;
         private DispatcherTimer _sessionTimer;
         private DateTime _processStartTime;
+        private readonly Dispatcher _dispatcher = Dispatcher.CurrentDispatcher;
 
         public event EventHandler<DateTime> ProcessStarted;
         public event EventHandler<TimeSpan> ProcessTicked;
@@ -74,9 +75,8 @@ namespace VeldaTec.Services
                 {
                     _currentProcessRunning.Refresh();
                     bool hasExited = _currentProcessRunning.HasExited;
-                    bool hasNoWindow = _currentProcessRunning.MainWindowHandle == IntPtr.Zero;
 
-                    if (hasExited || hasNoWindow)
+                    if (hasExited)
                     {
                         StopSessionTimer();
                         OnProcessExitedHandler(_currentProcessRunning, EventArgs.Empty);
@@ -108,7 +108,16 @@ namespace VeldaTec.Services
 
         private void OnProcessExitedHandler(object sender, EventArgs e)
         {
+            // Exited is raised on a thread-pool thread; the session ends once, on the UI thread.
+            if (!_dispatcher.CheckAccess())
+            {
+                _dispatcher.BeginInvoke(new Action(() => OnProcessExitedHandler(sender, e)));
+                return;
+            }
+            if (sender != _currentProcessRunning) return;
+
             StopSessionTimer();
+            _currentProcessRunning.Dispose();
             _currentProcessRunning = null;
             ProcessExited?.Invoke(this, EventArgs.Empty);
         }
@@ -123,11 +132,6 @@ namespace VeldaTec.Services
                     _currentProcessRunning.WaitForExit(2000);
                 }
                 catch { }
-                finally
-                {
-                    _currentProcessRunning = null;
-                    StopSessionTimer();
-                }
             }
         }
     }
