@@ -30,6 +30,9 @@ namespace VeldaTec.Services
         [DllImport("kernel32.dll", SetLastError = true)]
         private static extern bool GlobalUnlock(IntPtr hMem);
 
+        [DllImport("kernel32.dll", SetLastError = true)]
+        private static extern IntPtr GlobalFree(IntPtr hMem);
+
         public static bool SetText(string text, IntPtr owner = default)
         {
             if (text == null) return false;
@@ -44,7 +47,7 @@ namespace VeldaTec.Services
                         IntPtr hGlobal = GlobalAlloc(GMEM_MOVEABLE, (UIntPtr)size);
                         if (hGlobal == IntPtr.Zero) return false;
                         IntPtr chars = GlobalLock(hGlobal);
-                        if (chars == IntPtr.Zero) return false;
+                        if (chars == IntPtr.Zero) { GlobalFree(hGlobal); return false; }
                         try
                         {
                             Marshal.Copy(text.ToCharArray(), 0, chars, text.Length);
@@ -56,6 +59,7 @@ namespace VeldaTec.Services
                         }
                         if (SetClipboardData(CF_UNICODETEXT, hGlobal) != IntPtr.Zero)
                             return true;
+                        GlobalFree(hGlobal);
                     }
                     finally
                     {
