@@ -61,7 +61,7 @@ namespace VeldaTec.Services
 
             try
             {
-                if (!Directory.Exists(destinationFolder))
+                if (createdFolder)
                     Directory.CreateDirectory(destinationFolder);
 
                 using (var httpClient = new HttpClient())
