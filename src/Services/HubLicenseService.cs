@@ -243,11 +243,11 @@ namespace VeldaTec.Services
             ALMALicenseManager mgr = ALMALicenseManager.Create(dummyKey);
             HeartbeatData heartbeat = CreateHeartbeat(clientVersion, latestGameVersion);
             var res = await mgr.GetVersionsAsync(heartbeat, null, cancellationToken).ConfigureAwait(false);
-            var gms = res.Item1;
-            var cls = res.Item2;
+            var clients = res.Item1;
+            var games = res.Item2;
             return (
-                gms ?? new Dictionary<string, string>(),
-                cls ?? new Dictionary<string, string>()
+                clients ?? new Dictionary<string, string>(),
+                games ?? new Dictionary<string, string>()
             );
         }
 
