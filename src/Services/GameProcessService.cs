@@ -74,9 +74,8 @@ namespace VeldaTec.Services
                 try
                 {
                     _currentProcessRunning.Refresh();
-                    bool hasExited = _currentProcessRunning.HasExited;
 
-                    if (hasExited)
+                    if (_currentProcessRunning.HasExited)
                     {
                         StopSessionTimer();
                         OnProcessExitedHandler(_currentProcessRunning, EventArgs.Empty);
