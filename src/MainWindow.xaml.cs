@@ -181,10 +181,10 @@ namespace VeldaTec
 
                 try
                 {
-                    var installedLocal0 = _installService.ScanInstalledVersions(_licenseService.GameFolder, AlmaSimExecutable);
-                    var latestVersion0 = installedLocal0.FirstOrDefault()?.Version ?? "0.0.0.0";
+                    var installedVersions = _installService.ScanInstalledVersions(_licenseService.GameFolder, AlmaSimExecutable);
+                    var latestVersion = installedVersions.FirstOrDefault()?.Version ?? "0.0.0.0";
 
-                    var licenseResult = await _licenseService.ValidateAndLoadLicenseAsync(ClientVersion, latestVersion0);
+                    var licenseResult = await _licenseService.ValidateAndLoadLicenseAsync(ClientVersion, latestVersion);
 
                     if (!licenseResult.IsValid)
                     {
@@ -196,7 +196,7 @@ namespace VeldaTec
 
                     CheckClientSelfUpdate(licenseResult.AvailableClients);
 
-                    PopulateVersionsList(installedLocal0, licenseResult.AvailableGames);
+                    PopulateVersionsList(installedVersions, licenseResult.AvailableGames);
                 }
                 finally
                 {
@@ -299,7 +299,7 @@ namespace VeldaTec
             // The window handle is passed to the native clipboard helper, which needs an owner
             // window.
             nint hwnd = new System.Windows.Interop.WindowInteropHelper(this).Handle;
-            bool copied = VeldaTec.Services.NativeClipboard.SetText(tokenToCopy, hwnd);
+            bool copied = NativeClipboard.SetText(tokenToCopy, hwnd);
 
             if (copied)
             {
@@ -446,7 +446,7 @@ namespace VeldaTec
             {
                 ViewModel.IsProcessRunning = true;
                 ViewModel.SessionStartTimeText = startTime.ToString("HH:mm:ss");
-                ViewModel.SessionDurationText = $"00:00:00";
+                ViewModel.SessionDurationText = "00:00:00";
             });
         }
 
@@ -465,7 +465,7 @@ namespace VeldaTec
             Dispatcher.Invoke(() =>
             {
                 ViewModel.IsProcessRunning = false;
-                ViewModel.SessionDurationText = $"00:00:00";
+                ViewModel.SessionDurationText = "00:00:00";
             });
         }
 
@@ -473,7 +473,7 @@ namespace VeldaTec
         {
             if (clients == null || clients.Count == 0) return;
             
-            long currentClientInt = VeldaTec.Services.GameInstallService.VersionToInt(ClientVersion);
+            long currentClientInt = GameInstallService.VersionToInt(ClientVersion);
             // Starting the maximum at the current version means only strictly newer client entries
             // count; equal or older ones never raise the update flag.
             long maxClientInt = currentClientInt;
@@ -482,7 +482,7 @@ namespace VeldaTec
             foreach (var kvp in clients)
             {
                 string verKey = kvp.Key;
-                long parsedInt = VeldaTec.Services.GameInstallService.VersionToInt(verKey);
+                long parsedInt = GameInstallService.VersionToInt(verKey);
                 if (parsedInt > maxClientInt)
                 {
                     maxClientInt = parsedInt;
@@ -494,7 +494,7 @@ namespace VeldaTec
             {
                 ViewModel.IsClientUpdateAvailable = true;
                 ViewModel.LatestClientVersion = bestVersion;
-                ViewModel.ClientUpdateUrl = $"https://updates.example/";
+                ViewModel.ClientUpdateUrl = "https://updates.example/";
             }
             else
             {
