@@ -1,10 +1,3 @@
-using System;
-using System.IO.Pipes;
-using Newtonsoft.Json;
-using System.Windows;
-using System.IO.Compression;
-using System.Windows.Media.Animation;
-
 namespace VeldaTec
 {
     /// <summary>
